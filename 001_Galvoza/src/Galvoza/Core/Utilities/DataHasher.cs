@@ -1,0 +1,149 @@
+using System;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace Galvoza.Core.Utilities {
+
+    /// <summary>
+    /// Used to computer the hash for a block of user data
+    /// </summary>
+    internal sealed class DataHasher : BaseDisposable {
+
+        // Hashing algorithms on offer
+        public const string SecureHash      = "SHA" ;
+        public const string MessageDigest5  = "MD5" ;
+        public const string SecureHash256   = "SHA256" ;
+        public const string SecureHash512   = "SHA512" ;
+
+
+        /// <summary>
+        /// Compare two hashes
+        /// </summary>
+        /// <param name="hash1"></param>
+        /// <param name="hash2"></param>
+        /// <returns></returns>
+        public static bool Compare(byte[] hash1, byte[] hash2) {
+            // The same reference, including both null, counts as equal.
+            if (hash1 == hash2)
+                return true ;
+
+            if (hash1 == null || hash2 == null)
+                return false ;
+
+            if ( hash1.Length != hash2.Length )
+                return false ;
+
+            // Every byte is visited even after a mismatch, so run time depends only on length. For
+            // example, {1,2} against {1,3} sums 0 + (2^3) = 1, so the result is false.
+            int ndifference = 0 ;
+
+            for (int i = 0; i <hash1.Length ; i++)
+	        {
+                ndifference += hash1[i] ^ hash2[i] ;
+            }
+
+            return ndifference == 0 ;
+        }
+
+
+        /// <summary>
+        /// Compare 2 buffers for equality
+        /// </summary>
+        /// <param name="hash1"></param>
+        /// <param name="nOffset1"></param>
+        /// <param name="hash2"></param>
+        /// <param name="nOffset2"></param>
+        /// <param name="nWMLen"></param>
+        /// <returns></returns>
+        public static bool Compare(byte[] hash1, int nOffset1, byte[] hash2, int nOffset2, int nWMLen) {
+
+            // There is no length check here. An nWMLen of zero or less returns true, and ranges
+            // past either array throw IndexOutOfRangeException.
+            if (hash1 == hash2)
+                return true ;
+
+            if (hash1 == null || hash2 == null)
+                return false ;
+
+            int ndifference = 0 ;
+
+            for (int i = 0; i <nWMLen ; i++)
+	        {
+                ndifference += hash1[nOffset1+i] ^ hash2[nOffset2+i] ;
+            }
+
+            return ndifference == 0 ;
+        }
+
+
+        public static bool IsSupported(string hashtype) {
+            // Matching is case-sensitive, and these same names are passed to HashAlgorithm.Create.
+            switch (hashtype) {
+                case SecureHash256 :
+                case SecureHash512 :
+                case SecureHash :
+                case MessageDigest5 :
+                    return true ;
+
+                default :
+                    return false ;
+            }
+        }
+
+        private HashAlgorithm   m_hash = null ;
+
+        // Takes an array of bytes and produces and array of hash bytes for the purposes of authentication
+        public DataHasher(string hashtype, string password) {
+
+            if ( !IsSupported(hashtype) )
+                throw new ArgumentException("Invalid hashtype") ;
+            
+            m_hash = HashAlgorithm.Create(hashtype) ;
+            m_hash.Initialize() ;
+
+            byte[] pwd = System.Text.Encoding.UTF8.GetBytes(password) ;
+            // The UTF-8 password bytes are hashed first, so the digest covers the password
+            // followed by all AddData input. A null password throws.
+            m_hash.TransformBlock(pwd, 0, pwd.Length, pwd, 0) ;
+        }
+
+
+        #region BaseDispose Overrides
+        protected override void Dispose( bool isDisposing ) {
+			if ( isDisposing )
+			{
+                m_hash.Clear() ;		    
+                m_hash = null ;
+            }
+        }
+        #endregion
+
+        // Add data to the hash function
+        public void AddData(byte[] input, int offset, int length) {
+
+            CheckDisposed() ;
+
+            m_hash.TransformBlock(input, offset, length,input, offset) ;
+        }
+
+        public byte[] Complete() {
+
+            CheckDisposed() ;
+
+            try {
+                byte[] final = new byte[0] ;
+
+                // The empty final block only finishes the digest; no data is added.
+                m_hash.TransformFinalBlock(final, 0, 0) ;
+
+                return m_hash.Hash ;	 
+
+            }
+            finally {
+	            // The hasher is disposed after one digest, so each instance yields exactly one
+	            // hash.
+	            BaseDispose() ;
+	        }
+        }
+    }
+}

@@ -1,0 +1,82 @@
+namespace Telronex
+{
+    using System.Collections.Generic;
+    using System.Linq;
+
+    using CyneTro;
+
+    /// <summary>
+    /// Coordinates the updating of Unit Details
+    /// </summary>
+    public class UnitDetailFormCoordinator : ConfigurationBaseCoordinator
+    {
+        #region Public Methods
+        public IEnumerable<KeyValuePair<string, string>> GetDeviceParamaters()
+        {
+            // Fetches the full parameter list live from the device at the unit's current address.
+            var serialPorts = CyneTro.GetParams(this.UnitIPAddress);
+            return from u in serialPorts
+                   select new KeyValuePair<string, string>(u.Name, u.ToString());
+        }
+        #endregion Public Methods
+        #region Public Constructors
+
+        /// <summary>
+        /// Initialises an instance of the UnitDetailBaseCoordinator class
+        /// </summary>
+        /// <param name="parms">The discovery information to use when populating this instance</param>
+        public UnitDetailFormCoordinator(DiscoveryInformation parms)
+            : base(parms)
+        {
+        }
+
+        #endregion Public Constructors
+
+        #region Protected Methods
+
+        protected override bool IsDirtyProtected()
+        {
+            // Only name and group count here; address changes are handled by the network
+            // coordinator.
+            return (this.UnitGroupNameField.IsDirty || this.UnitNameField.IsDirty);
+        }
+
+        /// <summary>
+        /// Each changed parameter is sent separately, so a failure on the group can follow an
+        /// applied name change.
+        /// </summary>
+        protected override void SaveProtected()
+        {
+            if (IsDirty)
+            {
+                if (UnitNameField.IsDirty)
+                {
+                    // The new value is written into the shared parameter object before sending, so
+                    // the discovery data reflects it too.
+                    UnitNameField.Parameter.Value = UnitName;
+                    CyneTro.SetParam(UnitIPAddress, UnitNameField.Parameter);
+                }
+
+                if (UnitGroupNameField.IsDirty)
+                {
+                    UnitGroupNameField.Parameter.Value = UnitGroupName;
+                    CyneTro.SetParam(UnitIPAddress, UnitGroupNameField.Parameter);
+                }
+            }
+        }
+
+        protected override bool ValidateProtected()
+        {
+            // Only emptiness is checked, though the exception message states a length range of 1
+            // to 15.
+            if (string.IsNullOrWhiteSpace(UnitName))
+            {
+                throw new UnitNameCannotBeEmptyException();
+            }
+
+            return true;
+        }
+
+        #endregion Protected Methods
+    }
+}
