@@ -227,7 +227,7 @@ namespace CyneTro {
             man.Alive -= sm_aliveHandler;
 
             // Dispose the manager
-            man.Dispose();
+            ((IDisposable)man).Dispose();
 
             // no longer running
             lock (sm_lock) {

@@ -107,7 +107,7 @@ namespace CyneTro.Messaging
 			switch(mess.Command) {
 				case RLCPCmd.Discover: {
 					RLCPDiscoverReply reply = mess as RLCPDiscoverReply;
-					CyneTro.Logging.LOG.DEBUG("Discovered: {0}", reply.Name);
+					global::CyneTro.Logging.LOG.DEBUG("Discovered: {0}", reply.Name);
 					if(m_discovered != null) {
 						DiscoveredEventArgs ev = new DiscoveredEventArgs(key, reply.MACAddress, reply.DeviceAddress, reply.Name, reply.Group, reply.Firmware, reply.UpTime, reply.ModelName);
 						m_discovered(this, ev);
@@ -121,7 +121,7 @@ namespace CyneTro.Messaging
 						return;
 					}
 					RLCPAliveNotify reply = mess as RLCPAliveNotify;
-					CyneTro.Logging.LOG.DEBUG("Alive from: {0}", reply.Name);
+					global::CyneTro.Logging.LOG.DEBUG("Alive from: {0}", reply.Name);
 					if(m_alive != null) {
 						AliveEventArgs ev = new AliveEventArgs(key, reply.Name, reply.Group, reply.PhotocellState, reply.ExternalState);
 						m_alive(this, ev);
@@ -133,7 +133,7 @@ namespace CyneTro.Messaging
 						return;
 					}
 					RLCPEventNotify reply = mess as RLCPEventNotify;
-					CyneTro.Logging.LOG.DEBUG("Event from: {0}", key);
+					global::CyneTro.Logging.LOG.DEBUG("Event from: {0}", key);
 					if(m_event != null) {
 						EventEventArgs ev = new EventEventArgs(key, reply.TrigSource, reply.State, reply.Mode, reply.Power, reply.Duration, reply.Group);
 						m_event(this, ev);

@@ -10,7 +10,6 @@ using System.Diagnostics;
 using System.Management;
 using System.Xml.XPath;
 using System.Xml.Xsl;
-using CyneTro.Exceptions;
 using CyneTro.Logging;
 
 namespace Galvoza.LorneNia.Utility {
