@@ -3,6 +3,26 @@ namespace Telronex
     using System;
 
     /// <summary>
+    /// The base of the exceptions that the program shows to the user; its message is the text shown.
+    /// </summary>
+    public class TelronexException : Exception
+    {
+        #region Public Constructors
+
+        public TelronexException(string message)
+            : base(message)
+        {
+        }
+
+        public TelronexException(string message, Exception ex)
+            : base(message, ex)
+        {
+        }
+
+        #endregion Public Constructors
+    }
+
+    /// <summary>
     /// An InvalidIPAddressException signifies that an attempt has been made to assign an illegally formatted IP address to a given unit
     /// </summary>
     public class InvalidIPAddressException : TelronexException
