@@ -341,11 +341,9 @@ namespace CyneTro {
         /// is not an RLCPGetStatusReply.
         /// </summary>
         public static RTStatus GetStatus(string addr) {
-            // Logged before CheckInit, so this call is logged even when the library is not
-            // initialised.
-            LOG.DEBUG("GetStatus called : {0}", addr);
             // check we are running
             CheckInit();
+            LOG.DEBUG("GetStatus called : {0}", addr);
             // get the message manager
             MessageManager man = MessageManager.GetInstance();
             // create the reply

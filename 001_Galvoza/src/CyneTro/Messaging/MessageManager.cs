@@ -106,6 +106,7 @@ namespace CyneTro.Messaging
 
 			switch(mess.Command) {
 				case RLCPCmd.Discover: {
+					if(mess.CommandType != RLCPCmdType.Reply) return;
 					RLCPDiscoverReply reply = mess as RLCPDiscoverReply;
 					global::CyneTro.Logging.LOG.DEBUG("Discovered: {0}", reply.Name);
 					if(m_discovered != null) {
@@ -245,6 +246,10 @@ namespace CyneTro.Messaging
 
 
 		protected override void Dispose(bool disposing) {
+			// a later GetInstance builds a new manager, so Initialise after Shutdown works again
+			lock(sm_lock) {
+				sm_instance = null;
+			}
 			m_mcastConn.Close();
 
 			foreach (TcpConn value in m_tcpConnections.Values.ToArray())
