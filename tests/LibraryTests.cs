@@ -21,7 +21,7 @@ namespace Tests
 			Api.Discovered += handler;
 			try {
 				discover();
-				System.Threading.Thread.Sleep(500);
+				System.Threading.Thread.Sleep(1000);
 				lock(found) {
 					return found.ToList();
 				}

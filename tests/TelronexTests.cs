@@ -108,7 +108,7 @@ namespace Tests
 						form.Show();
 						ListView list = UnitList(form);
 						Assert.True(StandIns.WaitFor(() => list.Items.Count == 2, Application.DoEvents));
-						Assert.Equal(new[] { units.Address(0), units.Address(1) }, Column(list, 2).OrderBy(a => a));
+						Assert.Equal(new[] { units.Address(0), units.Address(1) }.OrderBy(a => a), Column(list, 2).OrderBy(a => a));
 						Assert.Equal(new[] { "Yard", "Yard" }, Column(list, 1));
 						Assert.Equal(new[] { "Stand-in unit", "Stand-in unit" }, Column(list, 3));
 
