@@ -3,6 +3,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Security.Cryptography;
+using System.Text;
 using CyneTro.Messaging;
 using Xunit;
 
@@ -102,6 +104,8 @@ namespace Tests
 			Assert.NotEqual(RLCPMessage.MakeDigest(null, dest), RLCPMessage.MakeDigest("secret", dest));
 			Assert.Equal(RLCPMessage.MakeDigest(null, dest), RLCPMessage.MakeDigest(string.Empty, dest));
 			Assert.NotEqual(RLCPMessage.MakeDigest("secret", dest), RLCPMessage.MakeDigest("secret", new byte[0]));
+			// keyed by the token, not the token hashed in front of the data
+			Assert.Equal(new HMACSHA256(Encoding.UTF8.GetBytes("secret")).ComputeHash(dest), RLCPMessage.MakeDigest("secret", dest));
 		}
 	}
 }

@@ -44,8 +44,8 @@ namespace CyneTro.Messaging
 
 
 		/// <summary>
-		/// The security token digest: the token (empty when none) hashed with the destination
-		/// bytes, so a unit that knows its token and the address it was reached on can check it.
+		/// The security token digest: an HMAC of the destination bytes keyed by the token (empty
+		/// when none), so a unit that knows its token and the address it was reached on can check it.
 		/// </summary>
 		public static byte[] MakeDigest(string token, byte[] destination) {
 			DataHasher hasher = new DataHasher(DataHasher.SecureHash256, token ?? string.Empty);

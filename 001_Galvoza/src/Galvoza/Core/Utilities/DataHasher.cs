@@ -77,7 +77,7 @@ namespace Galvoza.Core.Utilities {
 
 
         public static bool IsSupported(string hashtype) {
-            // Matching is case-sensitive, and these same names are passed to HashAlgorithm.Create.
+            // Matching is case-sensitive, and the HMAC of the same name, HMACSHA1 for SHA, is used.
             switch (hashtype) {
                 case SecureHash256 :
                 case SecureHash512 :
@@ -98,13 +98,11 @@ namespace Galvoza.Core.Utilities {
             if ( !IsSupported(hashtype) )
                 throw new ArgumentException("Invalid hashtype") ;
             
-            m_hash = HashAlgorithm.Create(hashtype) ;
+            // The UTF-8 password bytes key an HMAC of the chosen hash, so the digest covers all
+            // AddData input and cannot be extended without the password. A null password throws.
+            m_hash = HMAC.Create(hashtype == SecureHash ? "HMACSHA1" : "HMAC" + hashtype) ;
+            ((HMAC)m_hash).Key = System.Text.Encoding.UTF8.GetBytes(password) ;
             m_hash.Initialize() ;
-
-            byte[] pwd = System.Text.Encoding.UTF8.GetBytes(password) ;
-            // The UTF-8 password bytes are hashed first, so the digest covers the password
-            // followed by all AddData input. A null password throws.
-            m_hash.TransformBlock(pwd, 0, pwd.Length, pwd, 0) ;
         }
 
 
