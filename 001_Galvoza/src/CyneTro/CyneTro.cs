@@ -108,32 +108,39 @@ namespace CyneTro {
                 if (sm_initialised) {
                     return;
                 }
-                // The flag is set before setup is done. If setup below throws, the library still
-                // reports as initialised and a later Initialise call does nothing.
+                // The flag is set before setup is done. If setup below throws, it is cleared
+                // again, so a later Initialise call tries once more.
                 sm_initialised = true;
             }
 #endregion
 
-            // if there is no logger set one
-            if (sm_logger == null) {
-                // The logger is only created when none exists, so a logger set up earlier through
-                // InitailiseLogging is kept.
-                sm_logger = LogController.GetLogger("CyneTro");
-                LOG.SetLogger(sm_logger);
-            }
+            try {
+                // if there is no logger set one
+                if (sm_logger == null) {
+                    // The logger is only created when none exists, so a logger set up earlier through
+                    // InitailiseLogging is kept.
+                    sm_logger = LogController.GetLogger("CyneTro");
+                    LOG.SetLogger(sm_logger);
+                }
 
-            // Get the message manager
-            MessageManager man = MessageManager.GetInstance();
-            // Setup Handlers
-            sm_discoUnits = new Dictionary<string, DiscoveredEventArgs>();
-            // The cache is created before the handlers are attached. A discovery reply that
-            // arrives at once then finds a dictionary ready to use.
-            sm_discoHandler = new EventHandler<DiscoveredEventArgs>(man_Discovered);
-            man.Discovered += sm_discoHandler;
-            sm_aliveHandler = new EventHandler<AliveEventArgs>(man_Alive);
-            man.Alive += sm_aliveHandler;
-            sm_eventHandler = new EventHandler<EventEventArgs>(man_Event);
-            man.Event += sm_eventHandler;
+                // Get the message manager
+                MessageManager man = MessageManager.GetInstance();
+                // Setup Handlers
+                sm_discoUnits = new Dictionary<string, DiscoveredEventArgs>();
+                // The cache is created before the handlers are attached. A discovery reply that
+                // arrives at once then finds a dictionary ready to use.
+                sm_discoHandler = new EventHandler<DiscoveredEventArgs>(man_Discovered);
+                man.Discovered += sm_discoHandler;
+                sm_aliveHandler = new EventHandler<AliveEventArgs>(man_Alive);
+                man.Alive += sm_aliveHandler;
+                sm_eventHandler = new EventHandler<EventEventArgs>(man_Event);
+                man.Event += sm_eventHandler;
+            } catch {
+                lock (sm_lock) {
+                    sm_initialised = false;
+                }
+                throw;
+            }
         }
 
         /// <summary>
@@ -225,6 +232,7 @@ namespace CyneTro {
             // Detach Handlers
             man.Discovered -= sm_discoHandler;
             man.Alive -= sm_aliveHandler;
+            man.Event -= sm_eventHandler;
 
             // Dispose the manager
             ((IDisposable)man).Dispose();

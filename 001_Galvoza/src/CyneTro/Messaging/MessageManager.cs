@@ -47,20 +47,20 @@ namespace CyneTro.Messaging
 
 
 		public event EventHandler<DiscoveredEventArgs> Discovered {
-			// Storing value.Invoke wraps the handler in a new delegate, so removal relies on
-			// delegate equality by target and method.
-			add { m_discovered += value.Invoke; }
-			remove { m_discovered -= value.Invoke; }
+			// The handler is stored as given, so removing an equal delegate, one for the same
+			// target and method, removes it.
+			add { m_discovered += value; }
+			remove { m_discovered -= value; }
 		}
 
 		public event EventHandler<AliveEventArgs> Alive {
-			add { m_alive += value.Invoke; }
-			remove { m_alive -= value.Invoke; }
+			add { m_alive += value; }
+			remove { m_alive -= value; }
 		}
 
 		public event EventHandler<EventEventArgs> Event {
-			add { m_event += value.Invoke; }
-			remove { m_event -= value.Invoke; }
+			add { m_event += value; }
+			remove { m_event -= value; }
 		}
 
 		internal string Token
@@ -186,9 +186,13 @@ namespace CyneTro.Messaging
 					}
 					catch
 					{
-						// On a failed connect the connection is not cached and may be returned
-						// half set up, or null if its constructor threw.
-						return conn;
+						// On a failed connect the connection is neither cached nor kept, and the
+						// caller gets the error.
+						if(conn != null)
+						{
+							conn.Close();
+						}
+						throw;
 					}
 
 					m_tcpConnections.Add(dest, conn);

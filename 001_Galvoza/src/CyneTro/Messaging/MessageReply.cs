@@ -27,10 +27,11 @@ namespace CyneTro.Messaging
 
 		public static void WaitForReply(NetNode from, double timeout, MessageCallback callback) {
 			// The timer starts inside the constructor, before the duplicate check, so a rejected
-			// wait still keeps its timer running.
+			// wait is disposed to stop it; being absent from sm_pending, it calls no callback.
 			MessageReply mr = new MessageReply(from, timeout, callback);
 			lock(sm_lock) {
 				if(sm_pending.ContainsKey(mr.From)) {
+					((IDisposable)mr).Dispose();
 					throw new Exception("Can only wait for a single reply at any one time!");
 				}
 				sm_pending.Add(mr.From, mr);
@@ -94,7 +95,7 @@ namespace CyneTro.Messaging
 
 		/// <summary>
 		/// On timeout Dispose calls the callback with null and removes the entry, unless a reply
-		/// already removed it.
+		/// already removed it or the entry is another wait's.
 		/// </summary>
 		private void m_timeout_Elapsed(object sender, ElapsedEventArgs e) {
 			((IDisposable)this).Dispose();
@@ -103,7 +104,8 @@ namespace CyneTro.Messaging
 		protected override void Dispose(bool disposing) {
 			m_timeout.Stop();
 			lock(sm_lock) {
-				if(sm_pending.ContainsKey(m_from)) {
+				MessageReply pending;
+				if(sm_pending.TryGetValue(m_from, out pending) && pending == this) {
 					if(Callback != null) {
 						Callback(null);
 					}
