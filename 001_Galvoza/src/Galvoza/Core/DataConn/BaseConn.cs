@@ -112,7 +112,10 @@ namespace Galvoza.Core.DataConn
 
                 try
                 {
-                    m_connLostEvent(this, new EventArgs());
+                    if (m_connLostEvent != null)
+                    {
+                        m_connLostEvent(this, new EventArgs());
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -216,8 +219,9 @@ namespace Galvoza.Core.DataConn
                               ConnectionName, data.DataLength);
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                LOG.WARN("Socket handler for {0} failed: {1}", ConnectionName, ex);
             }
             finally
             {

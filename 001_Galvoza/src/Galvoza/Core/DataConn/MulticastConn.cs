@@ -18,12 +18,11 @@ namespace Galvoza.Core.DataConn
         private IPAddress m_mcastAddr;
         private IPAddress m_localAddr;
         /// <summary>
-        /// Static, so every instance shares one socket, port and membership; the last one created
-        /// replaces the earlier ones.
+        /// Each instance has its own socket, port and membership.
         /// </summary>
-        private static int m_mcastPort;
-        private static Socket m_mcastSocket;
-        private static MulticastOption m_mcastOption;
+        private int m_mcastPort;
+        private Socket m_mcastSocket;
+        private MulticastOption m_mcastOption;
         private bool m_receiving;
         private RxDataHandler2 m_handler;
         #endregion
@@ -78,6 +77,9 @@ namespace Galvoza.Core.DataConn
             }
             catch
             {
+                // a socket that cannot bind or join the group is of no use, so the caller is told
+                m_mcastSocket.Close();
+                throw;
             }
         }
 
@@ -110,8 +112,18 @@ namespace Galvoza.Core.DataConn
                 {
                     m_handler(dataRead, 0, bytesRead, DateTime.UtcNow, fromAddress);
                 }
-                // Only re-posted while receiving; dispose clears the flag and closes the socket,
-                // which fails the pending read into the empty catch.
+            }
+            catch (Exception ex)
+            {
+                if (m_receiving)
+                {
+                    LOG.WARN("Multicast receive failed: {0}", ex.Message);
+                }
+            }
+            try
+            {
+                // Re-posted after a failed read or handler too, but only while receiving; dispose
+                // clears the flag and closes the socket, which fails the pending read.
                 if (m_receiving)
                 {
                     Receive();

@@ -21,6 +21,7 @@ namespace Galvoza.Core.DataConn
 
         protected const int DEFAULT_MTU_SIZE = 2048;
         protected const int SOCKET_SEND_TIMEOUT = 10000;
+        private const int DEFAULT_SEND_Q_SIZE = 16;
 
         // for udp socket sendto mtu limit is 65535.
         // this has been set as default for udp sockets receiving
@@ -52,6 +53,7 @@ namespace Galvoza.Core.DataConn
             // m_socket to be set already.
             this.TxBufferLength = txBuffer;
             this.RxBufferLength = rxBuffer;
+            m_sendQ = new BoundedBlockingQueue<DataEntry>(DEFAULT_SEND_Q_SIZE);
 
             m_readCallback = new AsyncCallback(OnSocketData);
             m_sendCallback = new AsyncCallback(OnSendCallback);
@@ -72,7 +74,7 @@ namespace Galvoza.Core.DataConn
         private bool m_ownsSocket = true;
         private volatile bool m_fSendEnabled = true;
         protected bool m_fRecvThread = false;
-        private int m_nMtuSize;
+        private int m_nMtuSize = DEFAULT_MTU_SIZE;
         private object m_objSendLock = new Object();
 
         private AsyncCallback m_readCallback;
@@ -181,6 +183,10 @@ namespace Galvoza.Core.DataConn
             {
                 if (this.IsAvailable == false)
                 {
+                    if (dataBuff != null)
+                    {
+                        dataBuff.Release();
+                    }
                     return;
                 }
 
@@ -386,11 +392,12 @@ namespace Galvoza.Core.DataConn
 
             if (dest == null)
             {
-                if (m_socket == null)
+                // the connected socket's remote end point; none means there is nowhere to send
+                dest = this.RemoteAddr;
+                if (dest == null)
                 {
                     return (false);
                 }
-                dest = new NetNode();
             }
 
             DataEntry dataEntry = new DataEntry(buffer, offset, count,
@@ -468,6 +475,8 @@ namespace Galvoza.Core.DataConn
                 }
                 catch
                 {
+                    // nothing is in flight, so the next send may post again
+                    m_fSendInProgress = false;
                     throw;
                 }
             }

@@ -107,6 +107,8 @@ namespace Galvoza.Core.DataConn
                 catch (Exception e)
                 {
                     LOG.WARN("Listener {0} caught exception creating new conn: {1}", m_name, e);
+                    // no connection owns the accepted socket, so it is closed here
+                    s.Close();
                 }
 
                 // Each completed accept rearms exactly one new accept, which keeps the pool at
@@ -115,7 +117,7 @@ namespace Galvoza.Core.DataConn
             }
             catch (Exception e)
             {
-                LOG.ERROR("Listener {0} failed", e);
+                LOG.ERROR("Listener {0} failed: {1}", m_name, e);
                 // Any failure of the listening socket itself, including EndAccept throwing during
                 // close, disposes the whole listener.
                 BaseDispose();

@@ -25,6 +25,7 @@ namespace Galvoza.Core.DataConn
         
         private NetNode m_locAddr;
         private NetNode m_remoteAddr;
+        private RxDataHandler m_callback;
 
         /// <summary>
         /// Construction adds a new callback to be called for a particular local address
@@ -38,6 +39,7 @@ namespace Galvoza.Core.DataConn
         {
             m_locAddr = locAddr;
             m_remoteAddr = remAddr;
+            m_callback = callback;
 
             // The key ignores the remote IP and keeps only its port, so callbacks match packets
             // from any host that uses that source port.
@@ -78,6 +80,18 @@ namespace Galvoza.Core.DataConn
                     }
                     catch (Exception e)
                     {
+                        // a connection that was registered but could not start receiving is
+                        // dropped, with this listener's callback
+                        lock (sm_callbacks[kvp])
+                        {
+                            sm_callbacks[kvp].Remove(callback);
+                        }
+                        if (sm_connections.ContainsKey(locAddr))
+                        {
+                            sm_connections[locAddr].Close();
+                            sm_connections.Remove(locAddr);
+                            sm_connectionUsers.Remove(locAddr);
+                        }
                         LOG.ERROR("Error creating UDP listener for {0}: {1}", locAddr, e.ToString());
                         throw new Exception(string.Format("Error creating UDP listener for {0}", locAddr));
                     }
@@ -186,12 +200,26 @@ namespace Galvoza.Core.DataConn
         {
             lock (sm_syncRoot)
             {
+                // This listener's callback is removed, and its list with it once empty.
+                KeyValuePair<NetNode, NetNode> kvp = new KeyValuePair<NetNode, NetNode>(m_locAddr, new NetNode(IPAddress.Any, m_remoteAddr.Port));
+                if (sm_callbacks.ContainsKey(kvp))
+                {
+                    List<RxDataHandler> val = sm_callbacks[kvp];
+                    lock (val)
+                    {
+                        val.Remove(m_callback);
+                        if (val.Count == 0)
+                        {
+                            sm_callbacks.Remove(kvp);
+                        }
+                    }
+                }
+
                 if (sm_connectionUsers.ContainsKey(m_locAddr))
                 {
                     sm_connectionUsers[m_locAddr]--;
 
-                    // The shared connection is closed only when its last user leaves. Registered
-                    // callbacks are left in place.
+                    // The shared connection is closed only when its last user leaves.
                     if (sm_connectionUsers[m_locAddr] <= 0)
                     {
                         sm_connections[m_locAddr].Close();
@@ -242,22 +270,24 @@ namespace Galvoza.Core.DataConn
                 val = sm_callbacks[kvp];
             }
 
-            // Callbacks run while the list lock is held. A callback that constructs a UDPListener
-            // for the same key would wait on this lock from another thread.
+            // Callbacks run on a copy taken under the list lock, not under the lock itself, so a
+            // callback may send or construct a UDPListener, which take sm_syncRoot first.
+            RxDataHandler[] callbacks;
             lock(val)
             {
-                foreach (RxDataHandler callback in sm_callbacks[kvp])
+                callbacks = val.ToArray();
+            }
+            foreach (RxDataHandler callback in callbacks)
+            {
+                try
                 {
-                    try
-                    {
-                        // Each callback is isolated, so one that throws does not stop the others
-                        // from receiving the packet.
-                        callback(buffer, offset, count, utcTimestamp);
-                    }
-                    catch (Exception e)
-                    {
-                        LOG.ERROR("Error sending data from {0} to handler: {1}", remote.Address, e.ToString());
-                    }
+                    // Each callback is isolated, so one that throws does not stop the others
+                    // from receiving the packet.
+                    callback(buffer, offset, count, utcTimestamp);
+                }
+                catch (Exception e)
+                {
+                    LOG.ERROR("Error sending data from {0} to handler: {1}", remote.Address, e.ToString());
                 }
             }
         }

@@ -142,6 +142,7 @@ namespace Galvoza.Core.DataConn
             catch (Exception e)
             {
                 LOG.ERROR("Failed to set exclusivity for socket: {0}", e.Message);
+                m_socket.Close();
                 throw;
             }
 
@@ -160,6 +161,7 @@ namespace Galvoza.Core.DataConn
                     catch (Exception e)
                     {
                         LOG.ERROR("Failed to allow address reuse for socket: {0}", e.Message);
+                        m_socket.Close();
                         throw;
                     }
                 }
@@ -175,6 +177,7 @@ namespace Galvoza.Core.DataConn
             catch (Exception e)
             {
                 LOG.ERROR("Failed to bind socket: {0}", e.Message);
+                m_socket.Close();
                 throw;
             }
 
@@ -192,6 +195,7 @@ namespace Galvoza.Core.DataConn
                 catch (Exception e)
                 {
                     LOG.ERROR("Failed to add multicast membership: {0}", e.Message);
+                    m_socket.Close();
                     throw;
                 }
 
