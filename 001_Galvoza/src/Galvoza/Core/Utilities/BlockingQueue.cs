@@ -84,6 +84,12 @@ namespace Galvoza.Core.Utilities
 						try 
 						{
 							obj = base.Dequeue();
+							// Signals that came together merge into one, so a reader that leaves
+							// items behind passes the signal on to the next reader.
+							if (base.Count > 0)
+							{
+								m_waitForData.Set();
+							}
 						}
 						catch (InvalidOperationException) 
 						{

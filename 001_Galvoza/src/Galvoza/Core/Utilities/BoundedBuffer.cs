@@ -58,7 +58,7 @@ namespace Galvoza.Core.Utilities
         {
             lock (m_queue)
             {
-                while (m_queue.Count == s_maxBufferSize - 1)
+                while (m_queue.Count >= s_maxBufferSize)
                 {
                     // the model works this way where every time we find
                     // a shortage somewhere, we set up a counter while we 

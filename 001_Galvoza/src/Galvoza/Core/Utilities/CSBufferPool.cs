@@ -78,8 +78,11 @@ namespace Galvoza.Core.Utilities {
                         }
                     }
 
-                    if ( smallestindex != -1 )
+                    // The dropped array's items are released as when it leaves the pool on dispose.
+                    if ( smallestindex != -1 ) {
+                        Release(Pool[smallestindex]) ;
                         Pool.RemoveAt(smallestindex) ;
+                    }
                 }
             }
 

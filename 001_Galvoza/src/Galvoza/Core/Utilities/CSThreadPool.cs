@@ -214,13 +214,13 @@ namespace Galvoza.Core.Utilities {
 
                 Interlocked.Decrement(ref m_nThreadsWaiting);
 				
-                // Exceptions from work items are swallowed so one failing item does not end its
-                // worker thread.
+                // Exceptions from work items are logged and go no further, so one failing item does
+                // not end its worker thread.
                 try {
                     item.Invoke();
                 }
-                catch {
-					
+                catch (Exception ex) {
+                    LOG.WARN("CSThreadpool {0} work item failed: {1}" , m_strPoolName , ex );
                 }
 			}
 		}

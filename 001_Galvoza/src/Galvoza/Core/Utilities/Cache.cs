@@ -159,7 +159,10 @@ namespace Galvoza.Core.Utilities
 
         public void Clear()
         {
-            m_table.Clear();
+            lock(SyncRoot)
+            {
+                m_table.Clear();
+            }
         }
 
         public void Add(object key, object value)

@@ -80,7 +80,7 @@ namespace Galvoza.Core.Utilities
 		}
 
 		// Access The HashTable For Data
-		public System.Collections.Hashtable Table
+		virtual public System.Collections.Hashtable Table
 		{
 			get { return Entries; }
 		}
@@ -179,6 +179,12 @@ namespace Galvoza.Core.Utilities
 			override public int EntryCount
 			{
 				get { return LTable.EntryCount; }
+			}
+
+			// Access the wrapped HashTable
+			override public System.Collections.Hashtable Table
+			{
+				get { return LTable.Table; }
 			}
 
 			// Private Member LookupTable

@@ -73,11 +73,12 @@ namespace Galvoza.Core.Utilities
         private void StartThread(ThreadPriority threadPriority)
         {
             // Start already holds m_NodeSyncObject. Monitor locks are re-entrant, so this does not
-            // block. StopThread sets the queue to null, so a restarted node gets a fresh one here.
+            // block. StopThread sets the queue to null at Dispose, and a disposed node gets no new
+            // one.
             lock (m_NodeSyncObject)
             {
-                // Add a command queue if there is none
-                if (m_CommandQ == null)
+                // Add a command queue if there is none, unless the node is disposed
+                if (m_CommandQ == null && m_fIsDisposed == false)
                     m_CommandQ = new BlockingQueue();
 
                 // Start the message node thread
@@ -105,6 +106,7 @@ namespace Galvoza.Core.Utilities
         // Called to and lock that stops the Thread
         private void StopThread()
         {
+            Thread nodeThread = null;
             lock (m_NodeSyncObject)
             {
                 // If started then request stop
@@ -116,20 +118,32 @@ namespace Galvoza.Core.Utilities
                     // one dequeued instead of waiting behind a backlog.
                     m_CommandQ.Clear();
                     m_CommandQ.Enqueue(terminationmessage);
+                    nodeThread = m_NodeMainThread;
+                }
+            }
 
-                    // Wait for the thread to finish
-                    if (!m_NodeMainThread.Join(JOIN_TIMEOUT))
-                    {
-                        LOG.WARN("Aborting thread '{0}'", m_NodeMainThread.Name);
-                        // After JOIN_TIMEOUT the thread is aborted. The abort surfaces in
-                        // MainThread's outer catch, which logs it.
-                        m_NodeMainThread.Abort();
-                    }
+            // The thread is joined without the lock, so a handler that posts to its own node
+            // while stopping does not wait on it.
+            if (nodeThread != null)
+            {
+                // Wait for the thread to finish
+                if (!nodeThread.Join(JOIN_TIMEOUT))
+                {
+                    LOG.WARN("Aborting thread '{0}'", nodeThread.Name);
+                    // After JOIN_TIMEOUT the thread is aborted. The abort surfaces in
+                    // MainThread's outer catch, which logs it.
+                    nodeThread.Abort();
+                }
+            }
 
-                    // Set a flag to say that the MsgNode Thread may be re-started now
-                    m_fNodeEnabled = false;
+            lock (m_NodeSyncObject)
+            {
+                // Set a flag to say that the MsgNode Thread may be re-started now
+                m_fNodeEnabled = false;
 
-                    // Discard command queue and any pending messages
+                // Discard command queue and any pending messages, also for a node never started
+                if (m_CommandQ != null)
+                {
                     m_CommandQ.Clear();
                     // The queue is dropped only after the thread has ended or been aborted,
                     // because MainThread reads m_CommandQ without the lock.
@@ -277,8 +291,8 @@ namespace Galvoza.Core.Utilities
 
         protected object m_NodeSyncObject = new object();
         /// <summary>
-        /// The queue is created here so messages can be posted before Start. StopThread sets it to
-        /// null and StartThread replaces it.
+        /// The queue is created here so messages can be posted before Start. StopThread closes it
+        /// and sets it to null at Dispose, whether or not the node was started.
         /// </summary>
         protected BlockingQueue m_CommandQ = new BlockingQueue();  // Holds commands to be processed asynchronously by the ASYNC Thread
 

@@ -67,12 +67,13 @@ namespace Galvoza.Core.Utilities
                     // The address search (and subsequent substitution) is done in a try block incase the address search fails so we substitute the old methods
 
                     // Retrieve the list of azll active (enabled) network providers
-                    ManagementObjectSearcher oMOS = new ManagementObjectSearcher("SELECT IPAddress FROM Win32_NetworkAdapterConfiguration WHERE IPEnabled = 'TRUE'");
+                    using (ManagementObjectSearcher oMOS = new ManagementObjectSearcher("SELECT IPAddress FROM Win32_NetworkAdapterConfiguration WHERE IPEnabled = 'TRUE'"))
                     // The query also returns IPv6 strings. Those are filtered out below by
                     // AddressFamily.
-                    ManagementObjectCollection oMOC = oMOS.Get();
+                    using (ManagementObjectCollection oMOC = oMOS.Get())
                     // Sort out the IPAddresses from the different network providers
                     foreach (ManagementObject item in oMOC)
+                    using (item)
                     {
                         string[] addresses = (string[])item["IPAddress"];  // Collection of IPAddress
                         foreach (string ip in addresses)
@@ -175,11 +176,9 @@ namespace Galvoza.Core.Utilities
 			    }
 			    catch (Exception)
 			    {
-                    // Update: 2011-06-03, Bug 175830 - Fallback to local IP if IP address is invalid
-                    if (hasAddress)
-                        ip.Address = IPAddress.Parse(ips);
-                    else
-                        ip.Address = NetNode.LocalIPv4Address;
+                    // Update: 2011-06-03, Bug 175830 - Fallback to local IP if IP address is invalid,
+                    // also when a dotted quad was found inside it
+                    ip.Address = NetNode.LocalIPv4Address;
 			    }
     			
 		    }
@@ -216,16 +215,9 @@ namespace Galvoza.Core.Utilities
 			    // This is an error
 			    catch (Exception)
 			    {
-                    // Attempt to create an address
-                    if (hasAddress)
-                    {
-                        ip.Address = IPAddress.Parse(address);
-                    }
-                    else
-                    {
-                        // Update: 2011-06-03, Bug 175830 - Fallback to local IP if IP address is invalid
-                        ip.Address = NetNode.LocalIPv4Address;
-                    }
+                    // Update: 2011-06-03, Bug 175830 - Fallback to local IP if IP address is invalid,
+                    // also when a dotted quad was found inside it
+                    ip.Address = NetNode.LocalIPv4Address;
 			    }			
 		    }
         	
@@ -511,7 +503,8 @@ namespace Galvoza.Core.Utilities
         {
             byte[] addressBytes = Address.GetAddressBytes();
 
-            if (BitConverter.IsLittleEndian && network)
+            // The bytes are in network order already, so host order needs them reversed here
+            if (BitConverter.IsLittleEndian && !network)
                 Array.Reverse(addressBytes);
             return BitConverter.ToUInt32(addressBytes, 0);
         }
@@ -526,7 +519,7 @@ namespace Galvoza.Core.Utilities
         {
             if (BitConverter.IsLittleEndian && network)
             {
-                byte[] portBytes = BitConverter.GetBytes(Port);
+                byte[] portBytes = BitConverter.GetBytes((UInt16)Port);
                 Array.Reverse(portBytes);
                 return BitConverter.ToUInt16(portBytes, 0);
             }
@@ -584,14 +577,14 @@ namespace Galvoza.Core.Utilities
             // ReadStartElement throws XmlException if the next element has a different name.
             xr.ReadStartElement("NetNode");
             xr.ReadStartElement("ipAddress");
-            // The fields are set directly, so IsLocal, IsMulticast and IsBroadcast keep whatever
-            // values they had before.
             Address = IPAddress.Parse(xr.ReadString());
             xr.ReadEndElement();
             xr.ReadStartElement("port");
             Port = Int32.Parse(xr.ReadString());
             xr.ReadEndElement();
             xr.ReadEndElement();
+            // IsLocal, IsMulticast and IsBroadcast are worked out for the loaded address
+            Initialise(Address, Port);
         }
 
         #endregion

@@ -39,18 +39,17 @@ namespace Galvoza.Core.Utilities
             }
         }
 
-        public Int16 this[String strKey]
+        public Int32 this[String strKey]
         {
             get
             {
                 lock (m_StringTable)
                 {
-                    // An unknown name gives -1. A stored code above 0x7FFF does not fit in Int16,
-                    // and Convert throws OverflowException.
+                    // An unknown name gives -1, and every 16-bit code, 0xFFFF too, its own value.
                     if (m_StringTable[strKey] == null)
                         return (-1);
                     else
-                        return (Convert.ToInt16((UInt16)m_StringTable[strKey]));
+                        return ((UInt16)m_StringTable[strKey]);
                 }
             }
         }

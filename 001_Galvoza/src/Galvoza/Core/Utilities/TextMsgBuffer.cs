@@ -326,7 +326,13 @@ namespace Galvoza.Core.Utilities
                     c++;
                     if (c == abFind.Length) break;
                 }
-                else c = 0;
+                else
+                {
+                    // The search starts again one byte after the partial match began, so the
+                    // mismatching byte is tried as a new start too.
+                    m_MemoryStream.Position -= c;
+                    c = 0;
+                }
             }
             // A match that ends on the last byte leaves Position equal to Length, so it counts as
             // not found.
@@ -443,6 +449,11 @@ namespace Galvoza.Core.Utilities
             // Each loop turn steps over one delimiter. With IGNOREEMPTY, runs of delimiters
             // collapse, so for "a,,b" with "," the position lands on "b".
             m_MemoryStream.Position += nTokenSize;
+            // Spaces after the token stand before its delimiter, so they are passed first.
+            if ((Flags & TMBFLAGS.IGNOREWS) != 0)
+            {
+                SkipWhitespace();
+            }
             do
             {
                 if (m_MemoryStream.Position >= m_MemoryStream.Length
@@ -500,14 +511,17 @@ namespace Galvoza.Core.Utilities
             if ((Flags & TMBFLAGS.IGNOREWS) != 0)
             {
                 // Count whitespace.
-                do
+                while (m_MemoryStream.Position > nStartPos)
                 {
                     // Steps back over trailing whitespace so the size excludes it: for "ab  ," the
-                    // size is 2.
+                    // size is 2. It never steps back before the token's start.
                     m_MemoryStream.Position--;
+                    if (!Char.IsWhiteSpace((char)m_Reader.PeekChar()))
+                    {
+                        m_MemoryStream.Position++;
+                        break;
+                    }
                 }
-                while (Char.IsWhiteSpace((char)m_Reader.PeekChar()));
-                m_MemoryStream.Position++;
             }
 
             nSize = (UInt32)(m_MemoryStream.Position - nStartPos);

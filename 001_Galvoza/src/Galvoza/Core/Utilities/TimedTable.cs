@@ -155,14 +155,14 @@ namespace Galvoza.Core.Utilities
             lock (SyncRoot)
             {
                 base.Remove(key);
-                // Keys are compared with ==, which is reference equality for object. Only the key
-                // instance that was passed to Add finds its list entry.
+                // Keys are compared with Equals, as the table compares them, so an equal key built
+                // apart from the one passed to Add finds its list entry too.
                 for (var i = 0;
                      i < m_timelist.Count;
                      i++)
                 {
                     var p = (TimedObject) m_timelist[i];
-                    if (key == p.Key)
+                    if (Equals(key, p.Key))
                     {
                         m_timelist.Remove(p);
                         break;
@@ -221,11 +221,11 @@ namespace Galvoza.Core.Utilities
             // Determine when the next timeout will be
             var obj = (TimedObject) m_timelist[0];
             // Ticks are 100 ns each: an expiry 2.5 s ahead gives 25,000,000 ticks and an interval
-            // of 2500 ms. Integer division truncates, so less than 1 ms left gives 0, which
-            // Interval rejects, and the catch falls back to the 10-second default.
+            // of 2500 ms. Integer division truncates, so less than 1 ms left is taken as due and
+            // gets the 1 ms interval below.
             var diff = obj.Expires.Ticks - DateTime.Now.Ticks;
 
-            if (diff > 0L)
+            if (diff >= TimeSpan.TicksPerMillisecond)
             {
                 try
                 {
@@ -253,7 +253,8 @@ namespace Galvoza.Core.Utilities
             TimedObject p = null;
             object key = null;
 
-            lock (this)
+            // SyncRoot, the lock that Add and Remove take, guards the list and table here too.
+            lock (SyncRoot)
             {
                 while (cnt <= m_timelist.Count)
                 {
@@ -283,7 +284,7 @@ namespace Galvoza.Core.Utilities
                         {
                             // It implements the interface. We need to drop the lock
                             // so that it can call back safely.
-                            Monitor.Exit(this);
+                            Monitor.Exit(SyncRoot);
                             try
                             {
                                 // An exception here leaves timeout at 0, so the entry is removed.
@@ -293,7 +294,7 @@ namespace Galvoza.Core.Utilities
                             {
                             }
                             // The table may have changed while the lock was released.
-                            Monitor.Enter(this);
+                            Monitor.Enter(SyncRoot);
                         }
 
                         // Kill it if we can
@@ -305,7 +306,7 @@ namespace Galvoza.Core.Utilities
                             {
                                 //...and notify it that it's being killed
                                 // need to drop the lock again.
-                                Monitor.Exit(this);
+                                Monitor.Exit(SyncRoot);
                                 try
                                 {
                                     // Called after Remove has taken the entry out. Exceptions are
@@ -315,7 +316,7 @@ namespace Galvoza.Core.Utilities
                                 catch (Exception)
                                 {
                                 }
-                                Monitor.Enter(this);
+                                Monitor.Enter(SyncRoot);
                             }
                         }
                         else

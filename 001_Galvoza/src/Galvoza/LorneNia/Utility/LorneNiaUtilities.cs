@@ -76,9 +76,10 @@ namespace Galvoza.Core.Utilities {
         public void WriteData(string path, System.Text.Encoding enc) {
             // FileMode.Create truncates an existing file. FileShare.None keeps other openers out
             // until the stream is closed.
-            FileStream fs = File.Open(path, FileMode.Create, FileAccess.Write, FileShare.None);
-            WriteData(fs, enc);
-            fs.Close();
+            // The stream is closed even when writing throws.
+            using(FileStream fs = File.Open(path, FileMode.Create, FileAccess.Write, FileShare.None)) {
+                WriteData(fs, enc);
+            }
         }
         public void WriteData(Stream stream, System.Text.Encoding enc) {
             TextWriter tw = new StreamWriter(stream, enc);
@@ -239,7 +240,12 @@ namespace Galvoza.Core.Utilities {
             STNode n = this[name];
             // An unknown name is ignored.
             if(n != null) {
-                m_children.Remove(n.Name);
+                // the locks that Clear and AddNode take
+                lock(SyncRoot) {
+                    lock(m_children) {
+                        m_children.Remove(n.Name);
+                    }
+                }
                 if(dispose) {
                     n.Clear(true);
                 }
