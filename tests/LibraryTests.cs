@@ -66,7 +66,28 @@ namespace Tests
 						Assert.True(unit.UpTime < TimeSpan.FromMinutes(5));
 					}
 				}
+
+				// a client handler that throws stops neither this discovery nor the next
+				EventHandler<DiscoveredEventArgs> fails = (s, e) => { throw new InvalidOperationException(); };
+				Api.Discovered += fails;
+				Api.Discover();
+				System.Threading.Thread.Sleep(500);
+				Api.Discovered -= fails;
+				Assert.Equal(2, Discover(Api.Discover).Count);
+
+				// a handler leaves the manager when an equal delegate is removed
+				MessageManager man = MessageManager.GetInstance();
+				man.Discovered += new EventHandler<DiscoveredEventArgs>(CountManagerDiscovery);
+				man.Discovered -= new EventHandler<DiscoveredEventArgs>(CountManagerDiscovery);
+				Discover(Api.Discover);
+				Assert.Equal(0, sm_managerDiscoveries);
 			}
+		}
+
+		private static int sm_managerDiscoveries;
+
+		private static void CountManagerDiscovery(object sender, DiscoveredEventArgs e) {
+			sm_managerDiscoveries++;
 		}
 
 		[Fact]
