@@ -177,6 +177,20 @@ namespace Tests
 				Assert.True(StandIns.WaitFor(() => units.Units[0].Address.ToString() == moved));
 				Assert.Equal("255.255.255.0", Api.GetParam(RTConst.PARAMS.NET_SUBNET, moved).ToString());
 				Assert.Equal(units.Address(1), Api.GetParam(RTConst.PARAMS.NET_ADDR, units.Address(1)).ToString());
+
+				// Enter presses OK while the address box keeps the focus
+				DiscoveryInformation bravo = Discovered(units, 1);
+				string typed = StandIns.NextAddress().ToString();
+				OnWindowThread(() => {
+					using(var form = new NetworkConfigurationForm(bravo)) {
+						form.Show();
+						var box = (TextBox)form.Controls.Find("ipAddressTextBox", true)[0];
+						form.ActiveControl = box;
+						box.Text = typed;
+						((Button)form.Controls.Find("okButton", true)[0]).PerformClick();
+					}
+				});
+				Assert.True(StandIns.WaitFor(() => units.Units[1].Address.ToString() == typed));
 			}
 		}
 

@@ -67,6 +67,12 @@ namespace Telronex {
         }
 
         private void okButton_Click(object sender, EventArgs e) {
+            // Enter presses OK while the box being edited keeps the focus, so its Leave has not
+            // run yet.
+            if (ActiveControl == ipAddressTextBox)
+                ipAddressTextBox_Leave(sender, e);
+            if (ActiveControl == subnetMaskTextBox)
+                subnetMaskTextBox_Leave(sender, e);
             try {
                 // The dialog stays open when Save returns false or throws.
                 if (Coordinator.Save())

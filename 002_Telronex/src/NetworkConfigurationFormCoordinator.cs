@@ -75,11 +75,11 @@ namespace Telronex
                 subnetMask = IPAddress.Parse(this.SubnetMask);
             }
 
-            // The DHCP baseline is updated before the device call, so if that call throws the DHCP
-            // change no longer appears dirty.
-            OriginalDHCPState = UseDHCP;
-
             CyneTro.NetConfig(this.DiscoveryInformation.MACAddress, unitIP, subnetMask, defaultGateway, this.UseDHCP);
+
+            // The DHCP baseline is updated after the device call, so if that call throws the DHCP
+            // change still appears dirty.
+            OriginalDHCPState = UseDHCP;
         }
 
         protected override bool ValidateProtected()
@@ -95,6 +95,13 @@ namespace Telronex
                 {
                     throw new InvalidSubnetException();
                 }
+
+                // The mask's one bits must all come before its zero bits.
+                uint hostBits = ~(uint)IPAddress.NetworkToHostOrder(System.BitConverter.ToInt32(IPAddress.Parse(this.SubnetMask).GetAddressBytes(), 0));
+                if ((hostBits & (hostBits + 1)) != 0)
+                {
+                    throw new InvalidSubnetException();
+                }
             }
 
             return true;
@@ -105,7 +112,7 @@ namespace Telronex
         public bool IsValidIPAddress(string addr)
         {
             IPAddress address;
-            return (IPAddress.TryParse(addr, out address) && address.GetAddressBytes()[0] > 0);
+            return (IPAddress.TryParse(addr, out address) && address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && address.GetAddressBytes()[0] > 0);
         }
     }
 }

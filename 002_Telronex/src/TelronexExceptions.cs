@@ -77,8 +77,7 @@ namespace Telronex
         #region Public Constructors
 
         /// <summary>
-        /// The message describes a length range while this exception type is raised for an empty
-        /// name.
+        /// Raised for an empty name and for one longer than 15 characters, as the message says.
         /// </summary>
         private const string EXCEPTION_MESSAGE = "The selected unit name must be between 1 and 15 characters in length.";
 

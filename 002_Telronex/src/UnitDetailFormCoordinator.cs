@@ -67,9 +67,8 @@ namespace Telronex
 
         protected override bool ValidateProtected()
         {
-            // Only emptiness is checked, though the exception message states a length range of 1
-            // to 15.
-            if (string.IsNullOrWhiteSpace(UnitName))
+            // The name must be 1 to 15 characters, as the exception message states.
+            if (string.IsNullOrWhiteSpace(UnitName) || UnitName.Length > 15)
             {
                 throw new UnitNameCannotBeEmptyException();
             }
