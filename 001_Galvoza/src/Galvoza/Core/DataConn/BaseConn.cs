@@ -59,16 +59,7 @@ namespace Galvoza.Core.DataConn
         #region Buffer Allocation
         protected CSDataBuffer AllocateBuffer( int nSize  )
         {
-            ArraySegment<byte> dataArray;
-            BUFFER_HEAP_TYPE heapType;
-
-            heapType = BUFFER_HEAP_TYPE.NONE;
-
-            dataArray = new ArraySegment<byte>( new byte[nSize] );
-
-            CSDataBuffer dataBuff = new CSDataBuffer( heapType, dataArray );
-
-            return dataBuff;
+            return new CSDataBuffer( BUFFER_HEAP_TYPE.NONE, new ArraySegment<byte>( new byte[nSize] ) );
         }
 
 
@@ -161,13 +152,9 @@ namespace Galvoza.Core.DataConn
                     break;
                 }
 
-                CSDataBuffer oBuff = rx.Buffer;
-                DateTime dtTimestamp = rx.UtcTimestamp;
-                object oRemote = rx.RemoteObject;
-
                 try
                 {
-                    ProcessData(oBuff, dtTimestamp, oRemote);
+                    ProcessData(rx.Buffer, rx.UtcTimestamp, rx.RemoteObject);
                 }
                 catch
                 {

@@ -80,7 +80,7 @@ namespace Galvoza.Core.DataConn
         private AsyncCallback m_readCallback;
         private AsyncCallback m_sendCallback;
 
-        private byte[] m_abSocktBuffer;
+        private byte[] m_abSocketBuffer;
         private int m_nBufferOffset;
         private int m_nBufferLen;
         private int m_nDataSent;
@@ -132,7 +132,7 @@ namespace Galvoza.Core.DataConn
                                 SocketFlags.None,
                                 ref fromAddr,
                                 m_readCallback,
-                                (object) dataBuff);
+                                dataBuff);
 
             }
             catch
@@ -246,16 +246,12 @@ namespace Galvoza.Core.DataConn
         {
             get
             {
-                Socket sockRetn;
-
                 using (TimedLock.Lock(SyncRoot))
                 {
                     this.CheckDisposed();
 
-                    sockRetn = m_socket;
+                    return m_socket;
                 }
-
-                return (sockRetn);
             }
             set
             {
@@ -458,7 +454,7 @@ namespace Galvoza.Core.DataConn
                     return (false);
                 }
 
-                m_abSocktBuffer = dataEntry.Buffer;
+                m_abSocketBuffer = dataEntry.Buffer;
                 m_nBufferOffset = dataEntry.Offset;
                 m_nBufferLen = dataEntry.Count;
                 m_destAddr = dataEntry.RemoteObject as EndPoint;
@@ -467,7 +463,7 @@ namespace Galvoza.Core.DataConn
 
                 try
                 {
-                    m_pending = m_socket.BeginSendTo(m_abSocktBuffer,
+                    m_pending = m_socket.BeginSendTo(m_abSocketBuffer,
                                                         m_nBufferOffset,
                                                         m_nBufferLen, SocketFlags.None,
                                                         m_destAddr, m_sendCallback, null);
@@ -495,7 +491,7 @@ namespace Galvoza.Core.DataConn
             {
                 try
                 {
-                    m_socket.BeginSendTo(m_abSocktBuffer,
+                    m_socket.BeginSendTo(m_abSocketBuffer,
                                             m_nBufferOffset + m_nDataSent,
                                             m_nBufferLen - m_nDataSent,
                                             SocketFlags.None,

@@ -97,9 +97,9 @@ namespace Galvoza.Core.DataConn
                 // chosen local address and port.
                 m_socket.Bind(locAddr);
 
-                TxBufferLength = 32768;
-                RxBufferLength = 32768;
-                MtuSize = 2048;
+                TxBufferLength = DEFAULT_TX_BUFFER;
+                RxBufferLength = DEFAULT_RX_BUFFER;
+                MtuSize = DEFAULT_MTU_SIZE;
 
                 // If remote address specified, connect
                 if (remAddr != null)
@@ -142,9 +142,9 @@ namespace Galvoza.Core.DataConn
             }
 
             m_socket = accepted;
-            TxBufferLength = 32768;
-            RxBufferLength = 32768;
-            MtuSize = 2048;
+            TxBufferLength = DEFAULT_TX_BUFFER;
+            RxBufferLength = DEFAULT_RX_BUFFER;
+            MtuSize = DEFAULT_MTU_SIZE;
             m_sendQ = new BoundedBlockingQueue<BaseConn.DataEntry>(TCP_SEND_Q_SIZE);
         }
         #endregion
@@ -454,7 +454,7 @@ namespace Galvoza.Core.DataConn
                 throw new ArgumentNullException("asyncRes");
             }
 
-            using (TimedLock tLock = TimedLock.Lock(SyncRoot))
+            using (TimedLock.Lock(SyncRoot))
             {
                 // Only the IAsyncResult from the latest BeginConnect is accepted. A stale or
                 // foreign result is rejected without touching the pending connect.

@@ -215,9 +215,9 @@ namespace Galvoza.Core.DataConn
                 }
             }
 
-            TxBufferLength = 32768;
-            RxBufferLength = 32768;
-            MtuSize = 2048;
+            TxBufferLength = DEFAULT_TX_BUFFER;
+            RxBufferLength = DEFAULT_RX_BUFFER;
+            MtuSize = DEFAULT_MTU_SIZE;
             m_sendQ = new BoundedBlockingQueue<BaseConn.DataEntry>(UDP_SEND_Q_SIZE);
         }
         #endregion
@@ -264,7 +264,7 @@ namespace Galvoza.Core.DataConn
         public override bool SendTo(byte[] buffer, int offset, int count, NetNode dest)
         {
             // This uses a default send timeout of 10000 ms.
-            return SendTo(buffer, offset, count, dest, 10000);
+            return SendTo(buffer, offset, count, dest, SOCKET_SEND_TIMEOUT);
         }
         #endregion
 
