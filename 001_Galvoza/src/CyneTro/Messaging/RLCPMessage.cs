@@ -48,7 +48,7 @@ namespace CyneTro.Messaging
 		/// when none), so a unit that knows its token and the address it was reached on can check it.
 		/// </summary>
 		public static byte[] MakeDigest(string token, byte[] destination) {
-			DataHasher hasher = new DataHasher(DataHasher.SecureHash256, token ?? string.Empty);
+			DataHasher hasher = new DataHasher(DataHasher.SHA256, token ?? string.Empty);
 			hasher.AddData(destination, 0, destination.Length);
 			return hasher.Complete();
 		}

@@ -78,7 +78,7 @@ namespace Galvoza.Core
         {
             // Timeout.Infinite is -1, so -1 ms reaches Monitor.TryEnter, which then waits without
             // limit. Any other negative value is rejected there with ArgumentOutOfRangeException.
-            if (timeout == -1) return Lock(sync, TimeSpan.FromMilliseconds(Timeout.Infinite));
+            if (timeout == Timeout.Infinite) return Lock(sync, TimeSpan.FromMilliseconds(Timeout.Infinite));
 
             return Lock(sync, TimeSpan.FromMilliseconds(timeout));
         }
@@ -92,7 +92,7 @@ namespace Galvoza.Core
         /// <returns></returns>
         public static TimedLock Lock(object sync, int timeout, bool throwOnError)
         {
-            if (timeout == -1) return Lock(sync, TimeSpan.FromMilliseconds(Timeout.Infinite), throwOnError);
+            if (timeout == Timeout.Infinite) return Lock(sync, TimeSpan.FromMilliseconds(Timeout.Infinite), throwOnError);
 
             return Lock(sync, TimeSpan.FromMilliseconds(timeout), throwOnError);
         }

@@ -166,12 +166,10 @@ namespace Galvoza.Core.Utilities
 		{
 			get 
 			{
-				int size = 0;
 				lock(this.SyncRoot)
 				{
-					size = base.Count;
+					return base.Count;
 				}
-				return size;
 			}
 		}
 	} // BlockingQueue

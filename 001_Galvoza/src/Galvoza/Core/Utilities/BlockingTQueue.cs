@@ -84,7 +84,7 @@ namespace Galvoza.Core.Utilities
        /// <returns>Object (or null on wait Timeout)</returns>
         public T Dequeue(int nTimeoutMS)
         {
-            // Returns null on timeout or when closed. An nTimeoutMS of -1 waits forever. A finite
+            // Returns null on timeout or when closed. An nTimeoutMS of Timeout.Infinite waits forever. A finite
             // timeout restarts on every wakeup that finds the queue still empty.
             T element;
             // Extract next element available
@@ -109,8 +109,8 @@ namespace Galvoza.Core.Utilities
        /// <returns>Extracted element (null on timeout)</returns>
         public T Dequeue()
         {
-            // -1 is Timeout.Infinite, so this returns only with an item or after Close.
-            return Dequeue(-1);
+            // This returns only with an item or after Close.
+            return Dequeue(Timeout.Infinite);
         }
 
        /// <summary>

@@ -237,9 +237,9 @@ namespace Galvoza.Core.Utilities
         public void Enqueue(T value)
         {
             // this function are normally used to the case is a specific queue should not fail.
-            // so I just set the timeout -1 (for infite).
+            // so it waits with no timeout.
 
-            Enqueue(value, -1);
+            Enqueue(value, Timeout.Infinite);
         }
 
         /// <summary>
@@ -363,7 +363,7 @@ namespace Galvoza.Core.Utilities
         /// </remarks>
         public T Dequeue()
         {
-            return Dequeue(-1);
+            return Dequeue(Timeout.Infinite);
         }
 
         /// <summary>
@@ -502,8 +502,7 @@ namespace Galvoza.Core.Utilities
                     throw new InvalidOperationException("The Queue is empty.");
                 }
 
-                T value = m_aItems[m_nHead];
-                return value;
+                return m_aItems[m_nHead];
             }
         }
 

@@ -34,13 +34,13 @@ namespace Galvoza.Core.Utilities
         /// or close, so a waiter blocks until the other side acts.
         /// </summary>
         Queue<T>    m_queue;
-        readonly int s_maxBufferSize;
+        readonly int m_maxBufferSize;
         int m_consumersWaiting;
         int m_producersWaiting;
         
         public BoundedBuffer(int queueLen)
         {
-            s_maxBufferSize = queueLen;
+            m_maxBufferSize = queueLen;
             m_queue = new Queue<T>();
         }
 
@@ -58,7 +58,7 @@ namespace Galvoza.Core.Utilities
         {
             lock (m_queue)
             {
-                while (m_queue.Count >= s_maxBufferSize)
+                while (m_queue.Count >= m_maxBufferSize)
                 {
                     // the model works this way where every time we find
                     // a shortage somewhere, we set up a counter while we 

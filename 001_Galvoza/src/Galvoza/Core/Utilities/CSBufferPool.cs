@@ -59,9 +59,8 @@ namespace Galvoza.Core.Utilities {
                     // may get a longer array than asked for. For example, size 100 can return a
                     // 512-element array. Requests of MaxBufferSize or more skip the pool.
                     if ( buffer.Length >= size ) {
-                        T[] pbuffer = buffer ;
                         Pool.RemoveAt(i) ;
-                        return new Buffer(pbuffer) ;
+                        return new Buffer(buffer) ;
                     }
                 }
 

@@ -157,7 +157,7 @@ namespace Galvoza.Core.Utilities {
                         // lock.
                         lock (m_lck) {
                             if ( m_healthTmr == null ) {
-                                m_healthTmr = new Timer(new TimerCallback(PoolHeathCheck) , this , HEALTH_CHECK_TIME, -1);
+                                m_healthTmr = new Timer(new TimerCallback(PoolHealthCheck) , this , HEALTH_CHECK_TIME, Timeout.Infinite);
                             }
                         }
 		            }
@@ -170,12 +170,12 @@ namespace Galvoza.Core.Utilities {
         /// Just a quick check to see which state the pool is in
         /// </summary>
         /// <param name="objState"></param>
-        private void PoolHeathCheck(object objState) {
+        private void PoolHealthCheck(object objState) {
             if ( m_fShutdown )
                 return ;
 
             try {
-    	        LOG.WARN("CSThreadpool {0} has ( {1} free of {2} ) Queue length is {3}" , m_strPoolName , ThreadsFree , ConcurrencyLevel , ((ICollection<WorkItem>)m_queue).Count );
+    	        LOG.WARN("CSThreadpool {0} has ( {1} free of {2} ) Queue length is {3}" , m_strPoolName , ThreadsFree , ConcurrencyLevel , m_queue.Count );
             }
             finally {
                 // Start up timer again
@@ -183,7 +183,7 @@ namespace Galvoza.Core.Utilities {
                     // Re-arming in finally keeps the check running even if logging throws. A null
                     // timer means Dispose has already run.
                     if ( m_healthTmr !=null ) {
-                        m_healthTmr.Change(HEALTH_CHECK_TIME, -1);
+                        m_healthTmr.Change(HEALTH_CHECK_TIME, Timeout.Infinite);
                     }
                 }  
             }

@@ -195,12 +195,10 @@ namespace Galvoza.Core.Utilities
         {
             get
             {
-                int count;
                 lock(SyncRoot)
                 {
-                    count = m_table.Count;
+                    return m_table.Count;
                 }
-                return count;
             }
         }
 

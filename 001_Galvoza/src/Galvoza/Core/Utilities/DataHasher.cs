@@ -10,10 +10,10 @@ namespace Galvoza.Core.Utilities {
     internal sealed class DataHasher : BaseDisposable {
 
         // Hashing algorithms on offer
-        public const string SecureHash      = "SHA" ;
-        public const string MessageDigest5  = "MD5" ;
-        public const string SecureHash256   = "SHA256" ;
-        public const string SecureHash512   = "SHA512" ;
+        public const string SHA1            = "SHA" ;
+        public const string MD5             = "MD5" ;
+        public const string SHA256          = "SHA256" ;
+        public const string SHA512          = "SHA512" ;
 
 
         /// <summary>
@@ -79,10 +79,10 @@ namespace Galvoza.Core.Utilities {
         public static bool IsSupported(string hashtype) {
             // Matching is case-sensitive, and the HMAC of the same name, HMACSHA1 for SHA, is used.
             switch (hashtype) {
-                case SecureHash256 :
-                case SecureHash512 :
-                case SecureHash :
-                case MessageDigest5 :
+                case SHA256 :
+                case SHA512 :
+                case SHA1 :
+                case MD5 :
                     return true ;
 
                 default :
@@ -100,7 +100,7 @@ namespace Galvoza.Core.Utilities {
             
             // The UTF-8 password bytes key an HMAC of the chosen hash, so the digest covers all
             // AddData input and cannot be extended without the password. A null password throws.
-            m_hash = HMAC.Create(hashtype == SecureHash ? "HMACSHA1" : "HMAC" + hashtype) ;
+            m_hash = HMAC.Create(hashtype == SHA1 ? "HMACSHA1" : "HMAC" + hashtype) ;
             ((HMAC)m_hash).Key = System.Text.Encoding.UTF8.GetBytes(password) ;
             m_hash.Initialize() ;
         }

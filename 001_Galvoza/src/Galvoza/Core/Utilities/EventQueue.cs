@@ -21,13 +21,11 @@ namespace Galvoza.Core.Utilities {
         /// </summary>
         public override int Count {
             get {
-                int count ;
                 // Locks on SyncRoot like Enqueue and Dequeue, so the count is consistent with
                 // their updates.
                 lock (SyncRoot) {
-                    count = base.Count ;
+                    return base.Count ;
                 }
-                return count ;
             }
         }
 

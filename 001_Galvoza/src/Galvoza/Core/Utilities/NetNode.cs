@@ -120,7 +120,7 @@ namespace Galvoza.Core.Utilities
                 {
                     // This keeps the list non-empty, which LocalIPv4Address relies on when it
                     // reads index 0.
-                    sm_aIPv4Addresses.Add(IPAddress.Parse("127.0.0.1"));
+                    sm_aIPv4Addresses.Add(IPAddress.Loopback);
                 }
             }
         }
@@ -299,16 +299,14 @@ namespace Galvoza.Core.Utilities
         {
             get
             {
-                IPAddress currentAddress;
                 // The address-change callback rebuilds the list on another thread, hence the lock.
                 // The list is never empty, so index 0 exists. The first entry follows WMI order,
                 // or DNS order on fallback.
                 lock (sm_stateLock)
                 {
                     //Get our address from the cache (which is initialised at startup)
-                    currentAddress = sm_aIPv4Addresses[0];
+                    return sm_aIPv4Addresses[0];
                 }
-                return currentAddress;
             }
         }
 
@@ -319,13 +317,11 @@ namespace Galvoza.Core.Utilities
         {
             get
             {
-                IPAddress[] currentAddresses;
                 lock (sm_stateLock)
                 {
                     // A copy is returned so callers can iterate while the cache is rebuilt.
-                    currentAddresses = sm_aIPv4Addresses.ToArray();
+                    return sm_aIPv4Addresses.ToArray();
                 }
-                return currentAddresses;
             }
         }
 
@@ -393,7 +389,7 @@ namespace Galvoza.Core.Utilities
 
         // Create ip address from string "192.168.1.1:1000"
         public NetNode(string addrAndPort)
-            : this((IPEndPoint)NetNode.ParseAddressString(addrAndPort))
+            : this(NetNode.ParseAddressString(addrAndPort))
         {
         }
 

@@ -167,7 +167,7 @@ namespace Galvoza.Core.Utilities
                 // position 4 gives 6 bytes, which are then decoded as UTF-8.
                 nRemaining = (int)(m_MemoryStream.Length - m_MemoryStream.Position);
                 aBytes = new byte[nRemaining];
-                ArrayHelper.Copy(m_MemoryStream.ToArray(), (long)m_MemoryStream.Position, 
+                ArrayHelper.Copy(m_MemoryStream.ToArray(), m_MemoryStream.Position, 
                     aBytes, 0, nRemaining);
             }
             if (aBytes == null) return null;

@@ -17,7 +17,7 @@ namespace Galvoza.Core.Utilities
         /// Milliseconds. Used by the two-argument Add, and as the fallback timer interval when a
         /// computed interval is rejected.
         /// </summary>
-        private const int m_defTimeout = 10000; //Default expiry is 10 seconds
+        private const int DEFAULT_TIMEOUT = 10000; //Default expiry is 10 seconds
 
         /// <summary>
         /// Maps each key to its current TimedObject.
@@ -119,7 +119,7 @@ namespace Galvoza.Core.Utilities
         {
             // Default to 10 second expiration on normal
             // Hashtable adds
-            Add(key, value, DateTime.Now.AddMilliseconds(m_defTimeout));
+            Add(key, value, DateTime.Now.AddMilliseconds(DEFAULT_TIMEOUT));
         }
 
         public override ICollection Keys
@@ -234,7 +234,7 @@ namespace Galvoza.Core.Utilities
                 catch (Exception globalEx)
                 {
                     LOG.WARN("TimedTable has attempted to schedule a zero interval!!! " + obj.Key, globalEx);
-                    m_timer.Interval = m_defTimeout;
+                    m_timer.Interval = DEFAULT_TIMEOUT;
                 }
             }
             else
@@ -277,10 +277,10 @@ namespace Galvoza.Core.Utilities
                         var timeout = 0;
 
                         //Check to see if we can extend it
-                        var api = this[key] as ITimedObject;
+                        var timedObject = this[key] as ITimedObject;
                         // Only values implementing ITimedObject are asked. PreRemoval returns the
                         // milliseconds to keep the entry, and zero or less lets it go.
-                        if (api != null)
+                        if (timedObject != null)
                         {
                             // It implements the interface. We need to drop the lock
                             // so that it can call back safely.
@@ -288,7 +288,7 @@ namespace Galvoza.Core.Utilities
                             try
                             {
                                 // An exception here leaves timeout at 0, so the entry is removed.
-                                timeout = api.PreRemoval();
+                                timeout = timedObject.PreRemoval();
                             }
                             catch (Exception)
                             {
@@ -302,7 +302,7 @@ namespace Galvoza.Core.Utilities
                         {
                             Remove(key);
 
-                            if (api != null)
+                            if (timedObject != null)
                             {
                                 //...and notify it that it's being killed
                                 // need to drop the lock again.
@@ -311,7 +311,7 @@ namespace Galvoza.Core.Utilities
                                 {
                                     // Called after Remove has taken the entry out. Exceptions are
                                     // swallowed so that one failing value does not stop the scan.
-                                    api.PostRemoval();
+                                    timedObject.PostRemoval();
                                 }
                                 catch (Exception)
                                 {
