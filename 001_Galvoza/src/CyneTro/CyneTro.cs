@@ -294,7 +294,7 @@ namespace CyneTro {
             // get the netid
             ushort id = GetSequence();
             // create the message
-            RLCPAlive msg = new RLCPAlive(id, NetNode.LocalIPv4Address, 52055);
+            RLCPAlive msg = new RLCPAlive(id, NetNode.LocalIPv4Address, MessageManager.DEFAULT_PORT);
             // send
             man.Send(msg);
         }
@@ -311,9 +311,9 @@ namespace CyneTro {
             // get the netid
             ushort id = GetSequence();
             // create the message
-            RLCPAlive msg = new RLCPAlive(id, NetNode.LocalIPv4Address, 52055);
+            RLCPAlive msg = new RLCPAlive(id, NetNode.LocalIPv4Address, MessageManager.DEFAULT_PORT);
             // send
-            man.Send(new NetNode(dest, 52055), msg, null);
+            man.Send(new NetNode(dest, MessageManager.DEFAULT_PORT), msg, null);
         }
 
         /// <summary>
@@ -329,7 +329,7 @@ namespace CyneTro {
             // get the netid
             ushort id = GetSequence();
             // create the message
-            RLCPDiscover msg = new RLCPDiscover(id, NetNode.LocalIPv4Address, 52055);
+            RLCPDiscover msg = new RLCPDiscover(id, NetNode.LocalIPv4Address, MessageManager.DEFAULT_PORT);
 
             // clear the dictionary
             #region Lock and Clear discovery cache
@@ -362,10 +362,10 @@ namespace CyneTro {
             // get the netid
             ushort id = GetSequence();
             // create the message
-            RLCPGetStatus msg = new RLCPGetStatus(id, NetNode.LocalIPv4Address, 52055);
+            RLCPGetStatus msg = new RLCPGetStatus(id, NetNode.LocalIPv4Address, MessageManager.DEFAULT_PORT);
 
             // send it ...
-            man.Send(new NetNode(addr, 52055), msg, new MessageCallback((mess) => {
+            man.Send(new NetNode(addr, MessageManager.DEFAULT_PORT), msg, new MessageCallback((mess) => {
                 // Runs on the manager's thread, not the caller's. reply is written here and read
                 // after Wait returns.
                 LOG.DEBUG("GetStatus Replay : {0}", addr);
@@ -376,7 +376,7 @@ namespace CyneTro {
                     // cast it
                     RLCPGetStatusReply rep = mess as RLCPGetStatusReply;
                     // create a new reply
-                    reply = new RTStatus(rep.Power, rep.VolatgeStatus, rep.LEDStatus);
+                    reply = new RTStatus(rep.Power, rep.VoltageStatus, rep.LEDStatus);
                     // Set only after reply is assigned, so the caller never sees a half-built
                     // result.
                     wait.Set();
@@ -410,10 +410,10 @@ namespace CyneTro {
             // get the netid
             ushort id = GetSequence();
             // create the message
-            RLCPGetParam msg = new RLCPGetParam(id, NetNode.LocalIPv4Address, 52055, name);
+            RLCPGetParam msg = new RLCPGetParam(id, NetNode.LocalIPv4Address, MessageManager.DEFAULT_PORT, name);
 
             // send it ...
-            man.Send(new NetNode(addr, 52055), msg, new MessageCallback((mess) => {
+            man.Send(new NetNode(addr, MessageManager.DEFAULT_PORT), msg, new MessageCallback((mess) => {
                 // A wrong reply type or a null Value throws in here. The catch leaves reply null
                 // and still wakes the caller.
                 try {
@@ -476,10 +476,10 @@ namespace CyneTro {
             // get the netid
             ushort id = GetSequence();
             // create the message
-            RLCPSetParam msg = new RLCPSetParam(id, NetNode.LocalIPv4Address, 52055, prm.Name, prm.Value);
+            RLCPSetParam msg = new RLCPSetParam(id, NetNode.LocalIPv4Address, MessageManager.DEFAULT_PORT, prm.Name, prm.Value);
 
             // send it ...
-            man.Send(new NetNode(addr, 52055), msg, new MessageCallback((mess) => {
+            man.Send(new NetNode(addr, MessageManager.DEFAULT_PORT), msg, new MessageCallback((mess) => {
                 // Runs on the manager's callback thread. Any exception here leaves result at
                 // Failure.
                 try {
@@ -518,10 +518,10 @@ namespace CyneTro {
             // get the netid
             ushort id = GetSequence();
             // create the message
-            RLCPControl msg = new RLCPControl(id, NetNode.LocalIPv4Address, 52055, func, state, x, y, data);
+            RLCPControl msg = new RLCPControl(id, NetNode.LocalIPv4Address, MessageManager.DEFAULT_PORT, func, state, x, y, data);
 
             // send it ...
-            man.Send(new NetNode(addr, 52055), msg, new MessageCallback((mess) => {
+            man.Send(new NetNode(addr, MessageManager.DEFAULT_PORT), msg, new MessageCallback((mess) => {
                 try {
                     // cast it
                     RLCPControlReply rep = mess as RLCPControlReply;
@@ -557,10 +557,10 @@ namespace CyneTro {
             // get the netid
             ushort id = GetSequence();
             // create the message
-            RLCPLightControl msg = new RLCPLightControl(id, NetNode.LocalIPv4Address, 52055, state, power, time, revert);
+            RLCPLightControl msg = new RLCPLightControl(id, NetNode.LocalIPv4Address, MessageManager.DEFAULT_PORT, state, power, time, revert);
 
             // send it ...
-            man.Send(new NetNode(addr, 52055), msg, new MessageCallback((mess) => {
+            man.Send(new NetNode(addr, MessageManager.DEFAULT_PORT), msg, new MessageCallback((mess) => {
                 try {
                     // cast it
                     RLCPControlReply rep = mess as RLCPControlReply;
@@ -596,10 +596,10 @@ namespace CyneTro {
             // get the netid
             ushort id = GetSequence();
             // create the message
-            RLCPRelayControl msg = new RLCPRelayControl(id, NetNode.LocalIPv4Address, 52055, state, time);
+            RLCPRelayControl msg = new RLCPRelayControl(id, NetNode.LocalIPv4Address, MessageManager.DEFAULT_PORT, state, time);
 
             // send it ...
-            man.Send(new NetNode(addr, 52055), msg, new MessageCallback((mess) => {
+            man.Send(new NetNode(addr, MessageManager.DEFAULT_PORT), msg, new MessageCallback((mess) => {
                 try {
                     // cast it
                     RLCPControlReply rep = mess as RLCPControlReply;
@@ -635,7 +635,7 @@ namespace CyneTro {
             // create the message
             RLCPDeterControl msg = new RLCPDeterControl(id, 
                 NetNode.LocalIPv4Address, 
-                52055, 
+                MessageManager.DEFAULT_PORT, 
                 state, 
                 time, 
                 revert, 
@@ -643,7 +643,7 @@ namespace CyneTro {
                 speed);
 
             // send it ...
-            man.Send(new NetNode(addr, 52055), msg, new MessageCallback((mess) => {
+            man.Send(new NetNode(addr, MessageManager.DEFAULT_PORT), msg, new MessageCallback((mess) => {
                 try {
                     // cast it
                     RLCPControlReply rep = mess as RLCPControlReply;
@@ -678,10 +678,10 @@ namespace CyneTro {
             // get the netid
             ushort id = GetSequence();
             // create the message
-            RLCPBoostControl msg = new RLCPBoostControl(id, NetNode.LocalIPv4Address, 52055);
+            RLCPBoostControl msg = new RLCPBoostControl(id, NetNode.LocalIPv4Address, MessageManager.DEFAULT_PORT);
 
             // send it ...
-            man.Send(new NetNode(addr, 52055), msg, new MessageCallback((mess) => {
+            man.Send(new NetNode(addr, MessageManager.DEFAULT_PORT), msg, new MessageCallback((mess) => {
                 try {
                     // cast it
                     RLCPControlReply rep = mess as RLCPControlReply;
@@ -711,7 +711,7 @@ namespace CyneTro {
             // get the netid
             ushort id = GetSequence();
             // create the message
-            RLCPNetConfig msg = new RLCPNetConfig(id, NetNode.LocalIPv4Address, 52055, mac, newAddr, newMask, newGateway, dhcp);
+            RLCPNetConfig msg = new RLCPNetConfig(id, NetNode.LocalIPv4Address, MessageManager.DEFAULT_PORT, mac, newAddr, newMask, newGateway, dhcp);
 
             // send
             man.Send(msg);
@@ -833,8 +833,6 @@ namespace CyneTro {
             /// </summary>
             public static List<string> ToList() {
                 List<string> p = new List<string>();
-                // The result of this call is thrown away; it has no effect on the list.
-                typeof(PARAMS).GetFields();
                 // IsLiteral keeps only const fields. The DISPLAY_ test also excludes a label if
                 // one were ever made public.
                 foreach(var fi in typeof(PARAMS).GetFields().Where(f => f.IsLiteral && !f.Name.StartsWith("DISPLAY_"))) {

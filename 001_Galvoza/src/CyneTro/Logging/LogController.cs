@@ -86,8 +86,7 @@ namespace CyneTro.Logging
 				//		 it doesn't work then we wont have logging and that is the
 				//		 last we will hear of it!
 
-				Assembly asm = null;
-				asm = Assembly.GetEntryAssembly();
+				Assembly asm = Assembly.GetEntryAssembly();
 				// Fallback order is entry, then calling, then executing assembly; asm.Location
 				// gives the folder for the config file.
 				if(asm == null) asm = Assembly.GetCallingAssembly();
@@ -294,14 +293,12 @@ namespace CyneTro.Logging
 
 
 		public static ILogger GetLogger(string name) {
-			Logger logger = null;
 			// Returns the same Logger for a repeated name; the check and insert share one lock so
 			// two callers never create two loggers.
 			lock(sm_loggers.SyncRoot) {
 				if(!sm_loggers.Contains(name)) {
 					INFO(CAT_LOGGING, "Log '{0}' starting", name);
-					logger = new Logger(name);
-					sm_loggers[name] = logger;
+					sm_loggers[name] = new Logger(name);
 				}
 				return sm_loggers[name] as ILogger;
 			}

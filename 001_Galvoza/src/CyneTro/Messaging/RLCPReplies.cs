@@ -124,26 +124,26 @@ namespace CyneTro.Messaging
 	internal class RLCPGetStatusReply : RLCPMessage
 	{
 		public uint Power { get; private set; }
-		public bool VolatgeStatus { get; private set; }
+		public bool VoltageStatus { get; private set; }
 		public bool LEDStatus { get; private set; }
 
 		internal RLCPGetStatusReply() : base(RLCPCmd.GetStatus, RLCPCmdType.Reply) { }
 
 		public RLCPGetStatusReply(ushort id, IPAddress addr, int port, uint power, bool voltageStatus, bool ledStatus) : base(RLCPCmd.GetStatus, RLCPCmdType.Reply, id, addr, port) {
 			Power = power;
-			VolatgeStatus = voltageStatus;
+			VoltageStatus = voltageStatus;
 			LEDStatus = ledStatus;
 		}
 
 		protected override void WriteBody(Writer w) {
 			w.Write(Power);
-			w.Write(VolatgeStatus);
+			w.Write(VoltageStatus);
 			w.Write(LEDStatus);
 		}
 
 		protected override void ReadBody(Reader r) {
 			Power = r.ReadUInt32();
-			VolatgeStatus = r.ReadBool();
+			VoltageStatus = r.ReadBool();
 			LEDStatus = r.ReadBool();
 		}
 	}
