@@ -40,9 +40,9 @@ namespace Telronex {
         private NetworkConfigurationFormCoordinator Coordinator { get; set; }
 
         private void ipAddressTextBox_KeyPress(object sender, KeyPressEventArgs e) {
-            // Only digits, '.' and backspace (char 8) get through. The subnet mask box shares this
+            // Only digits, '.' and backspace get through. The subnet mask box shares this
             // filter.
-            e.Handled = !(char.IsNumber(e.KeyChar) || e.KeyChar == '.' || e.KeyChar == (char)8);
+            e.Handled = !(char.IsNumber(e.KeyChar) || e.KeyChar == '.' || e.KeyChar == (char)Keys.Back);
         }
 
         private void ipAddressTextBox_Leave(object sender, EventArgs e) {

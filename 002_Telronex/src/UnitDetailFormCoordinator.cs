@@ -14,8 +14,8 @@ namespace Telronex
         public IEnumerable<KeyValuePair<string, string>> GetDeviceParamaters()
         {
             // Fetches the full parameter list live from the device at the unit's current address.
-            var serialPorts = CyneTro.GetParams(this.UnitIPAddress);
-            return from u in serialPorts
+            var parameters = CyneTro.GetParams(this.UnitIPAddress);
+            return from u in parameters
                    select new KeyValuePair<string, string>(u.Name, u.ToString());
         }
         #endregion Public Methods
