@@ -268,19 +268,15 @@ namespace CyneTro {
         private static ushort GetSequence() {
             // The counter starts at 1 and is incremented before it is read, so the first id issued
             // is 2. After 65535 the unchecked ushort wraps to 0.
-            ushort ret = 0;
-
             #region Lock and get the next sequence number
             lock(sm_lock) {
                 // post increment the sequence
                 sm_sequence++;
                 // The value is read inside the same lock as the increment, so concurrent callers
                 // never get the same id from one pass.
-                ret = sm_sequence;
+                return sm_sequence;
             }
             #endregion
-
-            return ret;
         }
 
         /// <summary>
@@ -318,8 +314,8 @@ namespace CyneTro {
 
         /// <summary>
         /// Discovery multicasts a Discovery message to the high level multicast address and clears
-        /// the cache of discovered units. APIselfs will then raise discovery events for any responces.
-        /// This will happen for each Discovuer call. Each device is reported once per discovery.
+        /// the cache of discovered units. The API will then raise discovery events for any responses.
+        /// This will happen for each Discover call. Each device is reported once per discovery.
         /// </summary>
         public static void Discover() {
             // check we are running
